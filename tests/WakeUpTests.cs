@@ -42,6 +42,7 @@ public class WakeUpTests : IDisposable
     public void Dispose()
     {
         server.Close();
+        Directory.Delete(folder, true);
     }
 
     private static int FreePort()
@@ -83,9 +84,9 @@ public class WakeUpTests : IDisposable
         return string.Concat(Directory.GetFiles(folder, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText));
     }
 
-    private static object Call(ServiceBase service, string method, params object[] args)
+    private static void Call(ServiceBase service, string method, params object[] args)
     {
-        return service.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
+        service.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
     }
 
     private static ServiceBase NewService()
