@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Configuration.Install;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using Xunit;
@@ -33,6 +35,8 @@ public class WakeUpTests : IDisposable
                 HttpListenerContext context;
                 try { context = server.GetContext(); } catch (Exception) { return; }
                 lock (requested) requested.Add(context.Request.Url.ToString());
+                if (context.Request.Url.AbsolutePath.Contains("slow"))
+                    Thread.Sleep(1000);
                 context.Response.StatusCode = context.Request.Url.AbsolutePath.Contains("missing") ? 404 : 200;
                 context.Response.Close();
             }
@@ -67,6 +71,13 @@ public class WakeUpTests : IDisposable
     private string[] Requested()
     {
         lock (requested) return requested.ToArray();
+    }
+
+    private string[] WaitForRequests(int count)
+    {
+        for (int wait = 0; wait < 100 && Requested().Length < count; wait++)
+            Thread.Sleep(100);
+        return Requested();
     }
 
     private string[] RunConsole()
@@ -117,12 +128,14 @@ public class WakeUpTests : IDisposable
     [Fact]
     public void ServiceWakesUpEveryWebAtStartAndLogsStartAndStop()
     {
-        string[] webs = Farm("<WebApplication><Site><Web Url='ROOT/'/><Web Url='ROOT/news/'/></Site></WebApplication>"
+        string[] webs = Farm("<WebApplication><Site><Web Url='ROOT/slow/'/><Web Url='ROOT/news/'/></Site></WebApplication>"
             + "<WebApplication><Site><Web Url='ROOT/hr/'/></Site></WebApplication>");
         ServiceBase service = NewService();
 
+        var start = Stopwatch.StartNew();
         Call(service, "OnStart", new object[] { new string[0] });
-        Assert.Equal(webs, Requested());
+        Assert.True(start.ElapsedMilliseconds < 1000, "start waited for a slow web");
+        Assert.Equal(webs, WaitForRequests(webs.Length));
         Assert.Contains("SP Site Wake Up Started.", EventLog());
 
         Call(service, "OnStop");
@@ -132,18 +145,19 @@ public class WakeUpTests : IDisposable
     [Fact]
     public void ServiceWakesUpEveryWebEachPeriodUntilStopped()
     {
-        string[] webs = Farm("<WebApplication><Site><Web Url='ROOT/'/><Web Url='ROOT/news/'/></Site></WebApplication>");
+        string[] webs = Farm("<WebApplication><Site><Web Url='ROOT/'/><Web Url='ROOT/slow/'/></Site></WebApplication>");
         ServiceBase service = NewService();
         var timer = (System.Timers.Timer)service.GetType().GetField("timer1", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(service);
         timer.Interval = 300;
 
         Call(service, "OnStart", new object[] { new string[0] });
-        for (int wait = 0; wait < 100 && Requested().Length < 2 * webs.Length; wait++)
-            Thread.Sleep(100);
-        Assert.Equal(webs.Concat(webs), Requested().Take(2 * webs.Length));
-        Assert.Contains("SP Site Wake Up Stard period.", EventLog());
-
+        string[] passes = WaitForRequests(2 * webs.Length);
+        string log = EventLog();
         Call(service, "OnStop");
+
+        Assert.Equal(webs.Concat(webs), passes.Take(2 * webs.Length));
+        // Periods that come while a pass still waits on the slow web start no pass of their own.
+        Assert.Single(Regex.Matches(log, "SP Site Wake Up Stard period."));
         Thread.Sleep(500);
         int afterStop = Requested().Length;
         Thread.Sleep(1000);
@@ -158,5 +172,7 @@ public class WakeUpTests : IDisposable
         var installer = (Installer)Activator.CreateInstance(installerType);
 
         Assert.Equal("SpSiteWakeUp", installer.Installers.OfType<ServiceInstaller>().Single().ServiceName);
+        // The service writes its event-log entries under the source that the installer registers.
+        Assert.Equal("SpSiteWakeUp", NewService().ServiceName);
     }
 }

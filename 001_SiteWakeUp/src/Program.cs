@@ -17,10 +17,16 @@ namespace SiteWakeUp
             {
                 foreach (SPSite site in webApplication.Sites)
                 {
-                    foreach (SPWeb web in site.AllWebs)
+                    using (site)
                     {
-                        GetWebPage(web.Url);
-                        Console.WriteLine(web.Url.ToString() + " is waked up ");
+                        foreach (SPWeb web in site.AllWebs)
+                        {
+                            using (web)
+                            {
+                                GetWebPage(web.Url);
+                                Console.WriteLine(web.Url.ToString() + " is waked up ");
+                            }
+                        }
                     }
                 }
             }
@@ -37,17 +43,21 @@ namespace SiteWakeUp
             request.Credentials = CredentialCache.DefaultCredentials;
             try
             {
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                Stream responseStream = response.GetResponseStream();
-                StreamReader reader = new StreamReader(responseStream);
-                string content = reader.ReadToEnd();
-                reader.Close();
-                responseStream.Close();
-                response.Close();
-                return content;
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                {
+                    Stream responseStream = response.GetResponseStream();
+                    StreamReader reader = new StreamReader(responseStream);
+                    string content = reader.ReadToEnd();
+                    reader.Close();
+                    responseStream.Close();
+                    response.Close();
+                    return content;
+                }
             }
             catch (Exception ex)
             {
+                // An error status carries its response in the exception; closing it frees the connection.
+                (ex as WebException)?.Response?.Close();
                 // Never throws: failures come back as text, so Main prints each address whether or
                 // not its request succeeded.
                 return ex.ToString();

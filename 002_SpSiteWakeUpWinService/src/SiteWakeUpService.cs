@@ -4,6 +4,7 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.ServiceProcess;
+using System.Threading;
 using System.Timers;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
@@ -17,6 +18,10 @@ namespace SpSiteWakeUpWinService
         /// Fires every 1,200,000 ms (20 minutes); enabled in OnStart, disabled in OnStop.
         /// </summary>
         private System.Timers.Timer timer1;
+        /// <summary>
+        /// Held by the pass that runs, so that passes never overlap.
+        /// </summary>
+        private readonly object passLock = new object();
 
         public SiteWakeUpService()
         {
@@ -63,17 +68,21 @@ namespace SpSiteWakeUpWinService
             req.Credentials = CredentialCache.DefaultCredentials;        // Using the default credentials.
             try
             {
-                HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-                Stream respStream = resp.GetResponseStream();
-                StreamReader reader = new StreamReader(respStream);
-                string href = reader.ReadToEnd();
-                reader.Close();
-                respStream.Close();
-                resp.Close();
-                return href;
+                using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
+                {
+                    Stream respStream = resp.GetResponseStream();
+                    StreamReader reader = new StreamReader(respStream);
+                    string href = reader.ReadToEnd();
+                    reader.Close();
+                    respStream.Close();
+                    resp.Close();
+                    return href;
+                }
             }
             catch (System.Exception ex)
             {
+                // An error status carries its response in the exception; closing it frees the connection.
+                (ex as WebException)?.Response?.Close();
                 return ex.ToString();
             }
         }
@@ -81,9 +90,8 @@ namespace SpSiteWakeUpWinService
         protected override void OnStart(string[] args)
         {
             EventLog.WriteEntry("SP Site Wake Up Started.");
-            // A full pass runs before the timer starts, so the next pass begins 20 minutes after
-            // this one.
-            WakeUpSpSite();
+            // The first pass runs on a pool thread, so that start returns at once.
+            ThreadPool.QueueUserWorkItem(state => { lock (passLock) WakeUpSpSite(); });
             timer1.Enabled = true;
         }
 
@@ -95,8 +103,18 @@ namespace SpSiteWakeUpWinService
 
         private void timer1_Elapsed(object sender, ElapsedEventArgs e)
         {
-            EventLog.WriteEntry("SP Site Wake Up Stard period.");
-            WakeUpSpSite();
+            // A period that comes while the last pass still runs is skipped, so passes never pile up.
+            if (!Monitor.TryEnter(passLock))
+                return;
+            try
+            {
+                EventLog.WriteEntry("SP Site Wake Up Stard period.");
+                WakeUpSpSite();
+            }
+            finally
+            {
+                Monitor.Exit(passLock);
+            }
         }
 
         protected override void Dispose(bool disposing)
@@ -121,7 +139,7 @@ namespace SpSiteWakeUpWinService
             // SiteWakeUpService
             // 
             this.AutoLog = false;
-            this.ServiceName = "SiteWakeUpService";
+            this.ServiceName = "SpSiteWakeUp";
             ((ISupportInitialize)(this.timer1)).EndInit();
         }
 
