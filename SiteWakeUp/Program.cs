@@ -63,9 +63,5 @@ namespace SiteWakeUp
                 return ex.ToString();
             }
         }
-
-        public Program()
-        {
-        }
     }
 }
