@@ -72,11 +72,11 @@ namespace SpSiteWakeUpWinService
                 {
                     Stream respStream = resp.GetResponseStream();
                     StreamReader reader = new StreamReader(respStream);
-                    string href = reader.ReadToEnd();
+                    string content = reader.ReadToEnd();
                     reader.Close();
                     respStream.Close();
                     resp.Close();
-                    return href;
+                    return content;
                 }
             }
             catch (System.Exception ex)
